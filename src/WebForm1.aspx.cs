@@ -114,6 +114,7 @@ namespace Busca
 		/// </summary>
 		private void InitializeComponent()
 		{    
+			System.Configuration.AppSettingsReader configurationAppSettings = new System.Configuration.AppSettingsReader();
 			this.daWebLex = new System.Data.SqlClient.SqlDataAdapter();
 			this.sqlSelectCommand1 = new System.Data.SqlClient.SqlCommand();
 			this.conWebLex = new System.Data.SqlClient.SqlConnection();
@@ -153,8 +154,7 @@ namespace Busca
 			// 
 			// conWebLex
 			// 
-			this.conWebLex.ConnectionString = "data source=SQLHOST\\SQLHOST;initial catalog=dbWebLex;password=<password>;persist sec" +
-				"urity info=True;user id=<user>;workstation id=WORKSTATION;packet size=4096";
+			this.conWebLex.ConnectionString = ((string)(configurationAppSettings.GetValue("conWebLex.ConnectionString", typeof(string))));
 			// 
 			// dsWebLex
 			// 
@@ -197,10 +197,10 @@ namespace Busca
 			if (arrKeywords != null)
 			{
 				int nSizeOfKeyArray = arrKeywords.Length;
-				// Only the first MAX_UBOUND_WORDS keywords are kept, so with 12 keywords slots
-				// @Word0 to @Word8 get values and @Word9 stays null.
-				if (nSizeOfKeyArray > MAX_UBOUND_WORDS)
-					nSizeOfKeyArray = MAX_UBOUND_WORDS;  //Disregard the trailing keywords and use the Ubound maximum
+				// Only the first MAX_UBOUND_WORDS + 1 keywords are kept, so with 12 keywords slots
+				// @Word0 to @Word9 get values.
+				if (nSizeOfKeyArray > MAX_UBOUND_WORDS + 1)
+					nSizeOfKeyArray = MAX_UBOUND_WORDS + 1;  //Disregard the trailing keywords and use the Ubound maximum
 				
 				//intialize the Viewstate collection with the parms to the function
 				//we will test after this block that they exist and either use them to set the SqlCommand.Parameter collection value
@@ -254,7 +254,7 @@ namespace Busca
 											 "~", "<", ">", ":", "=", "_"};
 			// Entries are regex patterns, which is why metacharacters such as $, ( and ? are
 			// escaped.
-			string[] strReplacementsNoSpace = {"!", "\"", "#", @"\$", "%", "'", @"\(", @"\)", @"\[", @"\]", @"\?", "@", "©", "^"};
+			string[] strReplacementsNoSpace = {"!", "\"", "#", @"\$", "%", "'", @"\(", @"\)", @"\[", @"\]", @"\?", "@", "©", @"\^"};
 			int nIndex = 0;
 			for ( nIndex = 0; nIndex < strReplacementsSpace.Length; nIndex++ )
 				strContent = Regex.Replace(strContent, strReplacementsSpace[nIndex], " ");
