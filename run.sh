@@ -21,10 +21,10 @@ stop() {
 }
 trap stop EXIT
 [ "$pgstatus" = online ] || pg_ctlcluster "$pgversion" "$pgcluster" start
-export PGHOST=127.0.0.1 PGUSER=busca PGPASSWORD=busca PGDATABASE=dbweblex PGOPTIONS=--client-min-messages=warning
 admin() { runuser -u postgres -- psql -qtAX -c "$1"; }
 [ -n "$(admin "SELECT 1 FROM pg_roles WHERE rolname = 'busca'")" ] || admin "CREATE ROLE busca LOGIN PASSWORD 'busca'"
 [ -n "$(admin "SELECT 1 FROM pg_database WHERE datname = 'dbweblex'")" ] || admin "CREATE DATABASE dbweblex OWNER busca"
+export PGHOST=127.0.0.1 PGUSER=busca PGPASSWORD=busca PGDATABASE=dbweblex PGOPTIONS=--client-min-messages=warning
 psql -q -v ON_ERROR_STOP=1 -f db/dbWebLex.sql
 dotnet stubs/SqlServer/bin/run/SqlServer.dll "Host=$PGHOST;Username=$PGUSER;Password=$PGPASSWORD;Database=$PGDATABASE" 2> .run/SqlServer.log &
 pids+=($!)
