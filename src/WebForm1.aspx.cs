@@ -51,7 +51,7 @@ namespace Busca
 		private void PopulateGrid()
 		{
 			//Set the query parm for the stored procedure
-			if  (((ListControl)(this.rbAnyAll)).Items[0].Selected)
+			if  (this.rbAnyAll.Items[0].Selected)
 				this.daWebLex.SelectCommand.Parameters["@SearchType"].Value = 0;
 			else
 				this.daWebLex.SelectCommand.Parameters["@SearchType"].Value = 1;
@@ -71,7 +71,7 @@ namespace Busca
 				if (this.ViewState["@Word" + nWord] != null && (string)this.ViewState["@Word" + nWord] != "")
 				{
 					blnFoundWords = true;
-					this.daWebLex.SelectCommand.Parameters["@Word" + nWord].Value = (string)this.ViewState["@Word" + nWord];  
+					this.daWebLex.SelectCommand.Parameters["@Word" + nWord].Value = this.ViewState["@Word" + nWord];  
 				}
 			}
 
@@ -228,14 +228,14 @@ namespace Busca
 		/// </summary>
 		private string[] ParseWords(string strText)
 		{
-			if ((object)strText == null || strText == "")
+			if (strText == null || strText == "")
 				return null;
 			
 			string strExpression = @"\w+";
 			MatchCollection mIDs = Regex.Matches(strText, strExpression);
 			string[] strReturn = new string[mIDs.Count];
 
-			for ( int i = 0; (i < strReturn.Length); i++ )
+			for ( int i = 0; i < strReturn.Length; i++ )
 			{
 				strReturn[i] = mIDs[i].Value;
 			}
