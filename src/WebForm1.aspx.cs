@@ -232,12 +232,12 @@ namespace Busca
 				return null;
 			
 			string strExpression = @"\w+";
-			MatchCollection mIDs = Regex.Matches(strText, strExpression);
-			string[] strReturn = new string[mIDs.Count];
+			MatchCollection mWords = Regex.Matches(strText, strExpression);
+			string[] strReturn = new string[mWords.Count];
 
 			for ( int i = 0; i < strReturn.Length; i++ )
 			{
-				strReturn[i] = mIDs[i].Value;
+				strReturn[i] = mWords[i].Value;
 			}
 			
 			return strReturn;
